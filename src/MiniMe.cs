@@ -94,7 +94,7 @@ namespace Brimeto.LORVAREL
                     return false;
 
                 // check length
-                int len = m_RxBuffer[3] << 5 | m_RxBuffer[2] >> 1;
+                int len = SixBitField(m_RxBuffer[2], m_RxBuffer[3]);
 
                 // The two framing DLEs are excluded and each doubled DLE pair adds one, so the
                 // received length is checked against the length field. For example, a 20-byte
@@ -109,13 +109,24 @@ namespace Brimeto.LORVAREL
                 // non-negative because the subtracted bytes were added earlier.
                 m_Checksum %= 4096;
 
-                // The checksum is decoded the same way as the length field. For example, 0x02 and
-                // 0x40 give 64 | 1 = 65.
-                int cs = m_RxBuffer[m_RxCounter - 1] << 5 | m_RxBuffer[m_RxCounter - 2] >> 1;
+                // The checksum is decoded the same way as the length field. For example, 0x02
+                // then 0x02 give 1 | 64 = 65.
+                int cs = SixBitField(m_RxBuffer[m_RxCounter - 2], m_RxBuffer[m_RxCounter - 1]);
                 if (m_Checksum != cs)
                     return false;
 
                 return true;
+            }
+
+
+
+            /// <summary>
+            /// Joins two six-bit fields, given in the order they were received, into one value.
+            /// Here the first carries the low bits.
+            /// </summary>
+            protected virtual int SixBitField(byte first, byte second)
+            {
+                return second << 5 | first >> 1;
             }
 
 

@@ -250,7 +250,7 @@ namespace Brimeto.LORVAREL.GNSS
         public byte SVID { get; private set; }
         public byte FDMA { get; private set; }
 
-        public AlmanacItem(System system, byte svid, byte fdma)
+        public AlmanacItem(GNSS.System system, byte svid, byte fdma)
         {
             System = system;
             SVID = svid;

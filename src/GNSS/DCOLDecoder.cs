@@ -87,11 +87,11 @@ namespace Brimeto.LORVAREL.GNSS
                 switch (b)
                 {
 
-                    case DLEEncoding.STX:
+                    case DCOL.DCOL_STX:
                         m_STXIndices.Add(m_RxCounter);
                         m_RxBuffer[m_RxCounter++] = b;
                         break;
-                    case DLEEncoding.ETX:
+                    case DCOL.DCOL_ETX:
                         m_RxBuffer[m_RxCounter++] = b;
                         TryMakePacket(packets);
                         break;

@@ -137,7 +137,7 @@ namespace Brimeto.LORVAREL.GNSS
         /// </summary>
         public SingleReceiverRecorder(TSIP2Controller tsip2Controller)
         {
-            GNSSSystem = System.GPS;
+            GNSSSystem = GNSS.System.GPS;
             SVID = 1;
             Band = AdvSVTrackingBandReport.TrackingBand.LG1;
             Timeout = 30000;

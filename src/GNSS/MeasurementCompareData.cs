@@ -59,14 +59,14 @@ namespace Brimeto.LORVAREL.GNSS
                 snrC.MinusL2SNRVariance = MinusL2Var;
 
 		        // retreive track types for this SV
-                Signal compareL1Signal = snrC.L1ComparisonSignal;
-        		Signal compareL2Signal = snrC.L2ComparisonSignal;
+                GNSS.Signal compareL1Signal = snrC.L1ComparisonSignal;
+        		GNSS.Signal compareL2Signal = snrC.L2ComparisonSignal;
 
 		        // find indices of L1 and L2 signals that we want
-                int l1l = m_Left.FindIndex(p => p.TrackType == compareL1Signal && p.Type == Frequency.L1);
-                int l2l = m_Left.FindIndex(p => p.TrackType == compareL2Signal && p.Type == Frequency.L2);
-                int l1r = m_Right.FindIndex(p => p.TrackType == compareL1Signal && p.Type == Frequency.L1);
-                int l2r = m_Right.FindIndex(p => p.TrackType == compareL2Signal && p.Type == Frequency.L2);
+                int l1l = m_Left.FindIndex(p => p.TrackType == compareL1Signal && p.Type == GNSS.Frequency.L1);
+                int l2l = m_Left.FindIndex(p => p.TrackType == compareL2Signal && p.Type == GNSS.Frequency.L2);
+                int l1r = m_Right.FindIndex(p => p.TrackType == compareL1Signal && p.Type == GNSS.Frequency.L1);
+                int l2r = m_Right.FindIndex(p => p.TrackType == compareL2Signal && p.Type == GNSS.Frequency.L2);
 
                 if (l1l >= 0)
                 {

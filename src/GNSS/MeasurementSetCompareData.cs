@@ -119,7 +119,7 @@ namespace Brimeto.LORVAREL.GNSS
         /// <param name="MinusL1Var"></param>
         /// <param name="PlusL2Var"></param>
         /// <param name="MinusL2Var"></param>
-        public void SNRComparison(List<SNRCompare> snrCompare, Brimeto.LORVAREL.GNSS.System system, float PlusL1Var, float MinusL1Var, float PlusL2Var, float MinusL2Var)
+        public void SNRComparison(List<SNRCompare> snrCompare, GNSS.System system, float PlusL1Var, float MinusL1Var, float PlusL2Var, float MinusL2Var)
         {
             // The right list is indexed with the same i, which relies on both matched lists having
             // been filled in step.

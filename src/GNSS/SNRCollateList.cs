@@ -9,11 +9,11 @@ namespace Brimeto.LORVAREL.GNSS
     /// </summary>
     public class SNRCollateList : List<SNRCollate>
     {
-        private System m_System;
+        private GNSS.System m_System;
         private Byte m_SVID;
         private AdvSVTrackingBandReport.TrackingBand m_Band;
 
-        public SNRCollateList(System system, Byte svid, AdvSVTrackingBandReport.TrackingBand band)
+        public SNRCollateList(GNSS.System system, Byte svid, AdvSVTrackingBandReport.TrackingBand band)
         {
             m_System = system;
             m_SVID = svid;

@@ -8,14 +8,14 @@ namespace Brimeto.LORVAREL.GNSS
   /// </summary>
   public class SNRItem : IComparable, IEquatable<SNRItem>
   {
-    public System System { get; private set; }
+    public GNSS.System System { get; private set; }
     public byte PRN { get; private set; }
-    public Frequency Frequency { get; private set; }
-    public Signal Signal { get; private set; }
+    public GNSS.Frequency Frequency { get; private set; }
+    public GNSS.Signal Signal { get; private set; }
     public float SNR { get; private set; }
     public Int32 Elevation { get; private set; }
 
-    public SNRItem(GNSS.System system, byte prn, Frequency frequency, Signal signal, float snr, Int32 elevation)
+    public SNRItem(GNSS.System system, byte prn, GNSS.Frequency frequency, GNSS.Signal signal, float snr, Int32 elevation)
     {
       this.System = system;
       this.PRN = prn;

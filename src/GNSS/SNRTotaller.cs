@@ -18,42 +18,42 @@ namespace Brimeto.LORVAREL.GNSS
 
 		public float GPS_L1_CA_SNRTotal
 		{
-			get { return SNRTotal(System.GPS, Frequency.L1, Signal.CA); }
+			get { return SNRTotal(GNSS.System.GPS, GNSS.Frequency.L1, GNSS.Signal.CA); }
 		}
 
 		public float GPS_L2_ECC_SNRTotal
 		{
-			get { return SNRTotal(System.GPS, Frequency.L2, Signal.E); }
+			get { return SNRTotal(GNSS.System.GPS, GNSS.Frequency.L2, GNSS.Signal.E); }
 		}
 
 		public float Glonass_L1_CA_SNRTotal
 		{
-			get { return SNRTotal(System.GLONASS, Frequency.L1, Signal.CA); }
+			get { return SNRTotal(GNSS.System.GLONASS, GNSS.Frequency.L1, GNSS.Signal.CA); }
 		}
 
 		public float Glonass_L2_CA_SNRTotal
 		{
-			get { return SNRTotal(System.GLONASS, Frequency.L2, Signal.CA); }
+			get { return SNRTotal(GNSS.System.GLONASS, GNSS.Frequency.L2, GNSS.Signal.CA); }
 		}
 
 		public int GPS_L1_CA_SNRCount
 		{
-			get { return SNRCount(System.GPS, Frequency.L1, Signal.CA); }
+			get { return SNRCount(GNSS.System.GPS, GNSS.Frequency.L1, GNSS.Signal.CA); }
 		}
 
 		public int GPS_L2_ECC_SNRCount
 		{
-			get { return SNRCount(System.GPS, Frequency.L2, Signal.E); }
+			get { return SNRCount(GNSS.System.GPS, GNSS.Frequency.L2, GNSS.Signal.E); }
 		}
 
 		public int Glonass_L1_CA_SNRCount
 		{
-			get { return SNRCount(System.GLONASS, Frequency.L1, Signal.CA); }
+			get { return SNRCount(GNSS.System.GLONASS, GNSS.Frequency.L1, GNSS.Signal.CA); }
 		}
 
 		public int Glonass_L2_CA_SNRCount
 		{
-			get { return SNRCount(System.GLONASS, Frequency.L2, Signal.CA); }
+			get { return SNRCount(GNSS.System.GLONASS, GNSS.Frequency.L2, GNSS.Signal.CA); }
 		}
 
 
@@ -61,7 +61,7 @@ namespace Brimeto.LORVAREL.GNSS
 		/// Returns 0 when no measurement matches; pair it with SNRCount to get an average and guard
 		/// against a zero count.
 		/// </summary>
-		private float SNRTotal(System system, Frequency freq, Signal signal)
+		private float SNRTotal(GNSS.System system, GNSS.Frequency freq, GNSS.Signal signal)
 		{
 			float snrTotal = 0;
 			foreach (Measurement m in m_MeasurementSet.Measurements)
@@ -80,7 +80,7 @@ namespace Brimeto.LORVAREL.GNSS
 			return snrTotal;
 		}
 
-		private int SNRCount(System system, Frequency freq, Signal signal)
+		private int SNRCount(GNSS.System system, GNSS.Frequency freq, GNSS.Signal signal)
 		{
 			int snrCount = 0;
 			foreach (Measurement m in m_MeasurementSet.Measurements)

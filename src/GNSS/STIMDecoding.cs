@@ -1100,50 +1100,50 @@ namespace Brimeto.LORVAREL.GNSS
     {
         public Predicate<SNRItem> GPSL1 = delegate(SNRItem p)
         {
-            return (p.System == System.GPS && p.Frequency == Frequency.L1);
+            return (p.System == GNSS.System.GPS && p.Frequency == GNSS.Frequency.L1);
         };
 
         public Predicate<SNRItem> GPSL2 = delegate(SNRItem p)
         {
-            return (p.System == System.GPS && p.Frequency == Frequency.L2);
+            return (p.System == GNSS.System.GPS && p.Frequency == GNSS.Frequency.L2);
         };
 
         public Predicate<SNRItem> GlonassL1 = delegate(SNRItem p)
         {
-            return (p.System == System.GLONASS && p.Frequency == Frequency.L1);
+            return (p.System == GNSS.System.GLONASS && p.Frequency == GNSS.Frequency.L1);
         };
 
         public Predicate<SNRItem> GlonassL2 = delegate(SNRItem p)
         {
-            return (p.System == System.GLONASS && p.Frequency == Frequency.L2);
+            return (p.System == GNSS.System.GLONASS && p.Frequency == GNSS.Frequency.L2);
         };
 
         public Predicate<SNRItem> GPSL2NotE = delegate(SNRItem p)
         {
-            return (p.System == System.GPS && 
-                    p.Frequency == Frequency.L2 && 
-                    p.Signal != Signal.E);
+            return (p.System == GNSS.System.GPS && 
+                    p.Frequency == GNSS.Frequency.L2 && 
+                    p.Signal != GNSS.Signal.E);
         };
 
         public Predicate<SNRItem> GPSL2NotC = delegate(SNRItem p)
         {
-            return (p.System == System.GPS &&
-                    p.Frequency == Frequency.L2 &&
-                    p.Signal != Signal.L2C_CM_CL);
+            return (p.System == GNSS.System.GPS &&
+                    p.Frequency == GNSS.Frequency.L2 &&
+                    p.Signal != GNSS.Signal.L2C_CM_CL);
         };
 
         public Predicate<SNRItem> GlonassL2NotC = delegate(SNRItem p)
         {
-            return (p.System == System.GLONASS &&
-                    p.Frequency == Frequency.L2 &&
-                    p.Signal != Signal.CA);
+            return (p.System == GNSS.System.GLONASS &&
+                    p.Frequency == GNSS.Frequency.L2 &&
+                    p.Signal != GNSS.Signal.CA);
         };
 
         public Predicate<SNRItem> GlonassL2NotP = delegate(SNRItem p)
         {
-            return (p.System == System.GLONASS &&
-                    p.Frequency == Frequency.L2 &&
-                    p.Signal != Signal.P);
+            return (p.System == GNSS.System.GLONASS &&
+                    p.Frequency == GNSS.Frequency.L2 &&
+                    p.Signal != GNSS.Signal.P);
         };
 
          public SNRList(MeasurementSet ms)
@@ -1177,8 +1177,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
                 {
-                    return (p.System == System.GPS &&
-                            p.Frequency == Frequency.L1 &&
+                    return (p.System == GNSS.System.GPS &&
+                            p.Frequency == GNSS.Frequency.L1 &&
                             matched.Contains(p));
                 };
         }
@@ -1187,8 +1187,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.System == System.GPS &&
-                        p.Frequency == Frequency.L2 &&
+                return (p.System == GNSS.System.GPS &&
+                        p.Frequency == GNSS.Frequency.L2 &&
                         matched.Contains(p));
             };
         }
@@ -1197,8 +1197,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.System == System.GLONASS &&
-                        p.Frequency == Frequency.L1 &&
+                return (p.System == GNSS.System.GLONASS &&
+                        p.Frequency == GNSS.Frequency.L1 &&
                         matched.Contains(p));
             };
         }
@@ -1207,8 +1207,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.System == System.GLONASS &&
-                        p.Frequency == Frequency.L2 &&
+                return (p.System == GNSS.System.GLONASS &&
+                        p.Frequency == GNSS.Frequency.L2 &&
                         matched.Contains(p));
             };
         }
@@ -1237,8 +1237,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.Frequency == Frequency.L1 && p.SNR >= minL1SNR && p.SNR <= maxL1SNR) ||
-                       (p.Frequency == Frequency.L2 && p.SNR >= minL2SNR && p.SNR <= maxL2SNR);
+                return (p.Frequency == GNSS.Frequency.L1 && p.SNR >= minL1SNR && p.SNR <= maxL1SNR) ||
+                       (p.Frequency == GNSS.Frequency.L2 && p.SNR >= minL2SNR && p.SNR <= maxL2SNR);
             };
         }
 
@@ -1246,8 +1246,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.Frequency == Frequency.L1 && p.SNR < minL1SNR && p.SNR > maxL1SNR) ||
-                       (p.Frequency == Frequency.L2 && p.SNR < minL2SNR && p.SNR > maxL2SNR);
+                return (p.Frequency == GNSS.Frequency.L1 && p.SNR < minL1SNR && p.SNR > maxL1SNR) ||
+                       (p.Frequency == GNSS.Frequency.L2 && p.SNR < minL2SNR && p.SNR > maxL2SNR);
             };
         }
 

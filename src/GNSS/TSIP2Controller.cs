@@ -281,7 +281,7 @@ namespace Brimeto.LORVAREL.GNSS
                 {
                     AdvSVTrackingBandReport asvtbr = e.Packet as AdvSVTrackingBandReport;
 
-                    if (asvtbr.System == GNSS.System.GPS && asvtbr.Band == AdvSVTrackingBandReport.TrackingBand.L1)
+                    if (asvtbr.System == GNSS.System.GPS && asvtbr.Band == AdvSVTrackingBandReport.TrackingBand.LG1)
                     {
                         GPSL1Acquired = asvtbr.AcquiredCount;
                     }
@@ -289,7 +289,7 @@ namespace Brimeto.LORVAREL.GNSS
                     {
                         GPSL2Acquired = asvtbr.AcquiredCount;
                     }
-                    else if (asvtbr.System == GNSS.System.GLONASS && asvtbr.Band == AdvSVTrackingBandReport.TrackingBand.L1)
+                    else if (asvtbr.System == GNSS.System.GLONASS && asvtbr.Band == AdvSVTrackingBandReport.TrackingBand.LG1)
                     {
                         GlonassL1Acquired = asvtbr.AcquiredCount;
                     }

@@ -140,6 +140,14 @@ namespace Brimeto.LORVAREL.GNSS
   {
     public enum TrackingBand { LG1, LG2, L5 };
 
+    /// <summary>
+    /// Bits of SVBandInfo.TrackingFlag.
+    /// </summary>
+    public class BandTrackingFlag
+    {
+      public const byte Tracking = 0x01;
+    }
+
     public class SVBandInfo
     {
       public byte Channel { get; set; }
@@ -152,7 +160,7 @@ namespace Brimeto.LORVAREL.GNSS
     public byte NumberSequence { get; private set; }
     public byte NumberSVs { get; private set; }
     public float ReceiverTime { get; private set; }
-    public System System { get; private set; }
+    public GNSS.System System { get; private set; }
     public TrackingBand Band { get; private set; }
     public byte AcquiredCount { get; private set; }
     public List<SVBandInfo> BandInfoList;
