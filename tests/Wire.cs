@@ -168,10 +168,10 @@ namespace MiniMe.Tests
             return ms;
         }
 
-        public static T Wait<T>(BlockingCollection<T> events)
+        public static T Wait<T>(BlockingCollection<T> events, int milliseconds = 5000)
         {
             T e;
-            Assert.True(events.TryTake(out e, 5000), "timed out waiting for " + typeof(T).Name);
+            Assert.True(events.TryTake(out e, milliseconds), "timed out waiting for " + typeof(T).Name);
             return e;
         }
     }

@@ -35,7 +35,7 @@ namespace Brimeto.LORVAREL.GNSS
             // The checksum sums the header bytes after the 0x80 start byte and all data bytes,
             // kept to 12 bits.
             chkSum %= 4096;
-            // High part first: a checksum of 0x123 gives 0x09 then 0x46.
+            // High part first: a checksum of 0x123 gives 0x08 then 0x46.
             Footer[0] = SecondSixBits(chkSum);
             Footer[1] = FirstSixBits(chkSum);
             Footer[2] = 0x80;
