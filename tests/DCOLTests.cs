@@ -45,7 +45,40 @@ namespace MiniMe.Tests
                 Assert.Equal(GNSS.Signal.E, l2.TrackType);
                 Assert.Equal(40.0f, l2.SNR);
                 Assert.Equal(20000002.0, l2.Pseudorange);
+                Assert.Equal(new object[] { 20000000.0, 3.0f, 2.0 }, new object[] { ms.Measurements[0].Blocks[0].Pseudorange, l2.Doppler, l2.CarrierPhase });
                 Assert.Equal(35.0f, ms.Measurements[1].Blocks[0].SNR);
+                handler.Stop();
+            }
+        }
+
+        [Fact]
+        public void HandlerKeepsEachPageOnceAndRaisesSupportedRepliesOnly()
+        {
+            using (DeviceStream line = new DeviceStream(true))
+            {
+                DCOLHandler handler = new DCOLHandler("base", line);
+                BlockingCollection<byte> replies = new BlockingCollection<byte>();
+                BlockingCollection<MeasurementSet> sets = new BlockingCollection<MeasurementSet>();
+                handler.RETSVDATA += (s, e) => replies.Add(e.SubType);
+                handler.MeasurementAvailable += (s, e) => sets.Add(e.GNSSMeasurementSet);
+                handler.Start();
+
+                byte[] record = Wire.Record6(7000, Wire.Sv(GNSS.System.GPS, 4, 30, new[] { 0, 0, 450 }));
+                byte[] first = record.Take(10).ToArray(), second = record.Skip(10).ToArray();
+                line.Feed(Page(1, 2, 4, first), Page(1, 2, 4, first));
+                MeasurementSet ms;
+                Assert.False(sets.TryTake(out ms, 300));
+                line.Feed(Page(2, 2, 4, second));
+                Assert.Equal(4, Assert.Single(Wire.Wait(sets).Measurements).SVID);
+                line.Feed(Page(2, 2, 4, second));
+                Assert.False(sets.TryTake(out ms, 300));
+
+                line.Feed(Wire.Dcol(0x55, new byte[] { 2, 1, 0 }), Wire.Dcol(0x55, new byte[] { 12, 1, 0 }));
+                Assert.Equal(12, Wire.Wait(replies));
+                Assert.False(replies.TryTake(out _, 200));
+
+                handler.GETSVDATA(7, 5, 0);
+                Assert.Equal(Wire.Dcol(0x54, new byte[] { 7, 5, 0 }), line.Written);
                 handler.Stop();
             }
         }

@@ -1246,8 +1246,8 @@ namespace Brimeto.LORVAREL.GNSS
         {
             return delegate(SNRItem p)
             {
-                return (p.Frequency == GNSS.Frequency.L1 && p.SNR < minL1SNR && p.SNR > maxL1SNR) ||
-                       (p.Frequency == GNSS.Frequency.L2 && p.SNR < minL2SNR && p.SNR > maxL2SNR);
+                return (p.Frequency == GNSS.Frequency.L1 && (p.SNR < minL1SNR || p.SNR > maxL1SNR)) ||
+                       (p.Frequency == GNSS.Frequency.L2 && (p.SNR < minL2SNR || p.SNR > maxL2SNR));
             };
         }
 
