@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Brimeto.LORVAREL.GNSS;
@@ -250,8 +251,12 @@ namespace MiniMe.Tests
 
                 Assert.True(Wire.Wait(rx.Configured, 8000));
                 Assert.True(Defines.IsPostReceiverTimeProtocolChanges);
-                Assert.Equal(new[] { 0x26FF, 0x1FFF, 0x6E01, 0x2CFF, 0x2C02, 0x9403 }, rx.Received.Take(6));
-                while (Wire.Wait(rx.Received, 3000) != 0x9400) { }
+                List<int> sent = new List<int>();
+                do
+                {
+                    sent.Add(Wire.Wait(rx.Received, 3000));
+                } while (sent.Last() != 0x9400);
+                Assert.Equal(new[] { 0x26FF, 0x1FFF, 0x6E01, 0x2CFF, 0x2C02, 0x9403, 0x9400 }, sent);
 
                 // A band report with n tracked SVs and one untracked: each its own count.
                 Func<int, int, int, byte[]> report = (system, signal, n) =>
