@@ -103,26 +103,6 @@ namespace MiniMe.Tests
             return -1;
         }
 
-        /// <summary>Splits a byte run into whole frames, framing bytes kept.</summary>
-        public static List<byte[]> Frames(byte[] run, bool dcol = false)
-        {
-            List<byte[]> frames = new List<byte[]>();
-            int n;
-            while ((n = FrameLength(run, dcol)) > 0)
-            {
-                frames.Add(run.Take(n).ToArray());
-                run = run.Skip(n).ToArray();
-            }
-            return frames;
-        }
-
-        /// <summary>The payload of a STIM or TSIP2 frame, unstuffed.</summary>
-        public static byte[] Payload(byte[] frame)
-        {
-            byte[] u = Unframed(frame);
-            return u.Skip(4).Take(u.Length - 6).ToArray();
-        }
-
         /// <summary>A DCOL frame: STX, status, type, length, data, checksum (sum mod 256), ETX.</summary>
         public static byte[] Dcol(int type, byte[] data)
         {
