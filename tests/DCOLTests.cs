@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Brimeto.LORVAREL.GNSS;
 using Xunit;
@@ -81,6 +83,40 @@ namespace MiniMe.Tests
                 Assert.Equal(Wire.Dcol(0x54, new byte[] { 7, 5, 0 }), line.Written);
                 handler.Stop();
             }
+        }
+
+        [Fact]
+        public void RawdataSignedFieldsTakeTheirSignFromTheTopBit()
+        {
+            // Clock offset 0x100000; GPS 6 block 0: phase 2^44, Doppler 0x113000; block 1: phase
+            // -65536, Doppler -768, a difference of 0 extended by the byte 0x10 (0x100000).
+            byte[] record = new Wire.BE().U8(0).U16(2100).U32(100).U24(0x100000).U8(1, 0).U8(1)
+                .U8(64, 6, 0, 1, 2, 40, 10, 0)
+                .U8(64, 0, 0).U16(450).U32(2560000000L).U48(1L << 44).U8(0, 0x04).U24(0x113000)
+                .U8(64, 1, 2).U16(400).U16(0).U48(-65536L).U8(0, 0x84, 0x01).U24(-768).U8(0x10).Bytes;
+            MeasurementSet ms = new MeasurementSet("signs");
+            ms.Decode(new DCOLData(record));
+
+            Assert.Equal(1048576f, ms.Header.ClockOffset);
+            Block[] blocks = ms.Measurements[0].Blocks.ToArray();
+            Assert.Equal(new object[] { 536870912.0, 4400f, 20000000.0 }, new object[] { blocks[0].CarrierPhase, blocks[0].Doppler, blocks[0].Pseudorange });
+            Assert.Equal(new object[] { -2.0, -3f, 20004096.0 }, new object[] { blocks[1].CarrierPhase, blocks[1].Doppler, blocks[1].Pseudorange });
+        }
+
+        [Fact]
+        public void FramerTakesAtMostTheDataMaximum()
+        {
+            DCOLOutputFramer framer = new DCOLOutputFramer();
+            for (int i = 0; i < 255; i++) framer.AppendByte(0x41);
+            Assert.True(framer.PrepareForTransmission(0, 0x57));
+            MemoryStream sent = new MemoryStream();
+            framer.Write(sent);
+            List<byte[]> packets;
+            Assert.True(new DCOLDecoder().DecodeBytes(sent.ToArray(), 0, (int)sent.Length, out packets));
+            Assert.Equal(Wire.Dcol(0x57, Enumerable.Repeat((byte)0x41, 255).ToArray()), Assert.Single(packets));
+
+            framer.AppendByte(0x41);
+            Assert.False(framer.PrepareForTransmission(0, 0x57));
         }
     }
 }

@@ -113,7 +113,7 @@ namespace Brimeto.LORVAREL.GNSS
                 Doppler = (float)data.GetInteger3() / 256f; // Integer3 = msec/sec = Doppler
             }
             // Extends the 16-bit differential to 24 bits. The extra byte becomes bits 16–23, and
-            // the top byte is 0xFF when any bit of its high nibble is set. A raw value of 0x010000
+            // the top byte is 0xFF when its top bit (the sign) is set. A raw value of 0x010000
             // gives 65536/256 = 256.0.
             if (GNSS.FlagTest(FlagsEx, 0x01))
             {
@@ -124,9 +124,7 @@ namespace Brimeto.LORVAREL.GNSS
                 tmp[1] = blockNumBytes[1];
                 tmp[2] = data.GetByte();
 
-                // Only the high nibble of the extra byte decides sign extension, not just the top
-                // bit.
-                tmp[3] = (byte)(((tmp[2] & 0xF0) > 0) ? 0xFF : 0);
+                tmp[3] = (byte)(((tmp[2] & 0x80) > 0) ? 0xFF : 0);
 
                 Pseudorange = BitConverter.ToInt32(tmp, 0);
                 Pseudorange = Pseudorange / 256.0;

@@ -21,9 +21,7 @@ namespace Brimeto.LORVAREL.GNSS
 
         public virtual Boolean PrepareForTransmission(Byte Status, Byte Type)
         {
-            // Allows up to 261 bytes, but Size is written as one byte, so only sizes up to 255
-            // round-trip.
-            if (Size > 261)
+            if (Size > DCOL.MaximumDataLength)
             {
                 return false;
             }

@@ -356,10 +356,10 @@ namespace Brimeto.LORVAREL.GNSS
                 {
                     byte[] temp = new byte[8];
                     Buffer.BlockCopy(EndianizeSubData(6), 0, temp, 0, 6);
-                    // After reversal, temp[5] is the most significant byte. Any of its top four
-                    // bits set fills the upper two bytes with 0xFF before the 64-bit conversion.
+                    // After reversal, temp[5] is the most significant byte. Its top bit (the sign)
+                    // set fills the upper two bytes with 0xFF before the 64-bit conversion.
                     // The unreversed branch never extends the sign.
-                    if ((temp[5] & 0xF0) > 0)
+                    if ((temp[5] & 0x80) > 0)
                     {
                         temp[6] = temp[7] = 0xFF;
                     }
@@ -391,7 +391,7 @@ namespace Brimeto.LORVAREL.GNSS
                     Buffer.BlockCopy(EndianizeSubData(3), 0, temp, 0, 3);
                     // Same rule for three bytes. Example: 0xFF 0xFF 0xFF gives temp[2] = 0xFF,
                     // temp[3] becomes 0xFF, and the result is -1.
-                    if ((temp[2] & 0xF0) > 0)
+                    if ((temp[2] & 0x80) > 0)
                     {
                         temp[3] = 0xFF;
                     }
