@@ -3,8 +3,11 @@
 //   Handheld.exe [--unplugged] [--image=FILE.hex] ["Registry Value=text" ...]
 // --image enters the firmware values of a hex image; each "Name=text" enters that value of the
 // module's key ("Bootloader Version", "Serial Number", ...). --unplugged starts with no module.
+// Form1 opens in an 8-point font: Mono draws no caption that does not fit its button, and its
+// default font does not fit the designer's 20-pixel Install and Quit buttons.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 using Mini_Me_Calibration;
 using MiniMeFirmwareTool;
@@ -40,13 +43,24 @@ namespace MiniMe.Stubs
             if (unplugged)
             {
                 RangefinderModule.Unplug();
-                Application.Run(new Form1());
+                Run();
                 return;
             }
             using (new RangefinderModule(values))
             {
-                Application.Run(new Form1());
+                Run();
             }
+        }
+
+        /// <summary>
+        /// Creates Form1 only now, after the module has entered (or left) its registry key, which
+        /// Form1 reads in its constructor.
+        /// </summary>
+        static void Run()
+        {
+            Form1 form = new Form1();
+            form.Font = new Font(form.Font.FontFamily, 8f);
+            Application.Run(form);
         }
     }
 }
