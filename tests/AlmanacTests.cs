@@ -147,5 +147,25 @@ namespace MiniMe.Tests
                 .Concat(new byte[] { 5, 0x3F }).ToArray();
             Assert.Equal(Wire.Stim(5, 0, expected), File.ReadAllBytes(m_Dir + "AlmG05"));
         }
+
+        [Fact]
+        public void GetAlmanacSVsListsAGalileoAlmanacWithItsEphemerisAsGalileo()
+        {
+            List<AlmanacItem> items = new List<AlmanacItem>();
+            using (DeviceStream line = new DeviceStream(true))
+            {
+                DCOLHandler handler = new DCOLHandler("rx", line);
+                AlmanacManager.Instance.RETSVDATASource = handler;
+                handler.Start();
+                line.Feed(Reply(12, 7, new byte[40]), Reply(11, 7, new byte[40]));
+                for (int i = 0; i < 50 && items.Count == 0; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                    AlmanacManager.Instance.GetAlmanacSVs(items);
+                }
+                handler.Stop();
+            }
+            Assert.Equal("Galileo 7 0", Assert.Single(items.Select(i => i.System + " " + i.SVID + " " + i.FDMA)));
+        }
     }
 }

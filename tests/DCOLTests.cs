@@ -67,11 +67,16 @@ namespace MiniMe.Tests
 
                 byte[] record = Wire.Record6(7000, Wire.Sv(GNSS.System.GPS, 4, 30, new[] { 0, 0, 450 }));
                 byte[] first = record.Take(10).ToArray(), second = record.Skip(10).ToArray();
+                // A page with a total of 0 is passed over; page 1 of an epoch whose page 2 was
+                // lost gives way to page 1 of the next.
+                line.Feed(Page(1, 0, 3, first), Page(1, 2, 4, Wire.Record6(6000).Take(10).ToArray()));
                 line.Feed(Page(1, 2, 4, first), Page(1, 2, 4, first));
                 MeasurementSet ms;
                 Assert.False(sets.TryTake(out ms, 300));
                 line.Feed(Page(2, 2, 4, second));
-                Assert.Equal(4, Assert.Single(Wire.Wait(sets).Measurements).SVID);
+                ms = Wire.Wait(sets);
+                Assert.Equal(7000.0, ms.Header.ReceiverTime);
+                Assert.Equal(4, Assert.Single(ms.Measurements).SVID);
                 line.Feed(Page(2, 2, 4, second));
                 Assert.False(sets.TryTake(out ms, 300));
 

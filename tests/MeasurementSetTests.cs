@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Brimeto.LORVAREL.GNSS;
 using Xunit;
 
@@ -60,6 +62,16 @@ namespace MiniMe.Tests
             string gps = string.Concat(Enumerable.Range(1, 32).Select(i => i == 1 ? "45,40," : i == 32 ? "30,0," : "0,0,"));
             string glonass = string.Concat(Enumerable.Range(1, 24).Select(i => i == 24 ? "44,39," : "0,0,"));
             Assert.Equal(gps + "," + glonass, ms.CSVString());
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.StartsWith("45.5,0,0,0,", Wire.Set("sky", 300, Wire.Sv(GNSS.System.GPS, 1, 10, new[] { 0, 0, 455 })).CSVString());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             string[] lines = ms.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
             Assert.Equal(new[] { "sky", "Epoch 300: wn=2100 SVs=3", "GPS 1: ch=1 el=10 az=20", "L1 CA: SNR=45 pr=20000000 ph=2 cs=0 dp=3" }, lines.Take(4));

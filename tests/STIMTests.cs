@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Brimeto.LORVAREL.GNSS;
 using Xunit;
 
@@ -171,6 +172,19 @@ namespace MiniMe.Tests
             STIMInPacket unknown;
             Assert.False(STIMInPacket.Decode(new STIMFrameEventArgs(Wire.Unframed(Wire.Stim(99, 0, 1))), out unknown));
             Assert.Null(unknown);
+        }
+
+        [Fact]
+        public void InputFramersStopReadingWhenTheStreamEnds()
+        {
+            foreach (Func<Stream, Action> start in new Func<Stream, Action>[] { s => new STIMInputFramer(s).Start, s => new TSIP2InputFramer(s).Start, s => new DCOLInputFramer(s).Start })
+            {
+                DeviceStream line = new DeviceStream();
+                start(line)();
+                line.Dispose();
+                Thread.Sleep(300);
+                Assert.Equal(1, line.Reads);
+            }
         }
     }
 }

@@ -172,6 +172,9 @@ namespace MiniMe.Tests
         /// <summary>Called with each whole frame the code under test writes.</summary>
         public Action<byte[]> Reply;
 
+        /// <summary>How many reads the code under test has made.</summary>
+        public int Reads;
+
         public DeviceStream(bool dcol = false)
         {
             m_Dcol = dcol;
@@ -189,6 +192,7 @@ namespace MiniMe.Tests
 
         public override int Read(byte[] buffer, int offset, int count)
         {
+            Interlocked.Increment(ref Reads);
             if (m_PendingOffset >= m_Pending.Length)
             {
                 if (!m_In.TryTake(out m_Pending, Timeout.Infinite)) return 0;

@@ -190,17 +190,22 @@ namespace Brimeto.LORVAREL.GNSS
         public void GetAlmanacSVs(List<AlmanacItem> almanacItems)
         {
             almanacItems.Clear();
-            foreach (Almanac alm in m_Almanacs)
+            // Replies come in on the receiver's thread, so the lists are read under the same lock.
+            lock (this)
             {
-                if (GetHelperEphemeris(alm) != null)
+                foreach (Almanac alm in m_Almanacs)
                 {
-                    //We have ephemeris for this one
-                    bool isGPS = (alm.GetType() == typeof(GPSAlmanac));
-                    // Anything that is not GPS is listed as GLONASS. A Galileo almanac that
-                    // reaches this line would fail on the cast to GLONASSAlmanac.
-                    almanacItems.Add(new AlmanacItem(isGPS ? GNSS.System.GPS : GNSS.System.GLONASS,
-                                                     (byte)alm.SV_PRN,
-                                                     (byte)(isGPS ? 0 : (alm as GLONASSAlmanac).FDMA)));
+                    if (GetHelperEphemeris(alm) != null)
+                    {
+                        //We have ephemeris for this one
+                        bool isGPS = (alm.GetType() == typeof(GPSAlmanac));
+                        // Galileo is listed as Galileo; anything else that is not GPS is GLONASS.
+                        // Only GLONASS carries an FDMA channel.
+                        bool isGalileo = (alm.GetType() == typeof(GalileoAlmanac));
+                        almanacItems.Add(new AlmanacItem(isGPS ? GNSS.System.GPS : isGalileo ? GNSS.System.Galileo : GNSS.System.GLONASS,
+                                                         (byte)alm.SV_PRN,
+                                                         (byte)(isGPS || isGalileo ? 0 : (alm as GLONASSAlmanac).FDMA)));
+                    }
                 }
             }
         }

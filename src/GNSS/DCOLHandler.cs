@@ -141,12 +141,12 @@ namespace Brimeto.LORVAREL.GNSS
                 byte msgLen = (byte)RAWDATAFrameCache[index].Data[2]; //First index of the Data array is actually byte 2 of the frame
                 byte recordType = (byte)RAWDATAFrameCache[index].Data[0];
                 int zeroIndexBlock = (int)(RAWDATAFrameCache[index].Data[1] & 0x0F);
-                bool gotBlocks = true;
+                // A block total of 0 never makes a record, so the frame is passed over.
+                bool gotBlocks = zeroIndexBlock > 0;
                 int byteSize = 0;
 
                 // The record is accepted only if the next N frames all share its length and type
-                // and carry block numbers 1..N in order. When the low nibble is 0, the loop is
-                // empty and gotBlocks stays true.
+                // and carry block numbers 1..N in order.
                 for (int i = index; i < index + zeroIndexBlock; i++)
                 {
                     if (i >= RAWDATAFrameCache.Count)
@@ -217,15 +217,20 @@ namespace Brimeto.LORVAREL.GNSS
                 case 0x57:  //RAWDATA
                     if (Supported_RAWDATA_RECORDTYPE(frame))
                     {
-                        // A frame that compares equal to one already cached is discarded, so a
-                        // repeated block is not stored twice.
+                        // A frame that compares equal to one already cached replaces it, so a
+                        // repeated block is not stored twice and a stale one is not joined to a
+                        // newer record.
                         int index = RAWDATAFrameCache.BinarySearch(frame, new RAWDATASorter());
                         if (index < 0)
                         {
                             index = ~index;
                             RAWDATAFrameCache.Insert(index, frame);
-                            HandleRAWDATA();
                         }
+                        else
+                        {
+                            RAWDATAFrameCache[index] = frame;
+                        }
+                        HandleRAWDATA();
                     }
                     break;
                 case 0x55:  //RETSVDATA

@@ -45,7 +45,12 @@ namespace Brimeto.LORVAREL.GNSS
             int bytes = 0;
             try
             {
+                // Zero bytes mean the stream has ended, and reading stops.
                 bytes = m_Stream.EndRead(ar);
+                if (bytes == 0)
+                {
+                    m_Running = false;
+                }
             }
             catch (IOException)
             {

@@ -46,30 +46,29 @@ namespace Brimeto.LORVAREL.GNSS
                 // The file name is the path prefix plus "AlmR" and the two-digit PRN, for example
                 // PRN 5 gives "AlmR05". The path needs its own trailing separator.
                 string filename = String.Format("{1}AlmR{0:d2}", this.SV_PRN, path);
-                FileStream fs = new FileStream(filename, FileMode.Create);
-
-                STIMOutputFramer osf = new STIMOutputFramer();
-                osf.AppendByte((byte)SV_PRN);
-                osf.AppendByte(2);
-                // The fields are written in a different order from the order they were read (A0
-                // follows the period correction). The file layout depends on this order.
-                osf.AppendDouble(Eccentricity);
-                osf.AppendDouble(ArgOfPerigee);
-                osf.AppendDouble(OrbitPeriod);
-                osf.AppendDouble(OrbitalPeriodCorrection);
-                osf.AppendDouble(A0);
-                osf.AppendDouble(LongFirstAscendingNode);
-                osf.AppendDouble(TimeAscendingNode);
-                osf.AppendDouble(Inclination);
-                osf.AppendWord(DayNumber);
-                osf.AppendByte((byte)SV_PRN);
-                osf.AppendByte(Health);
-                osf.AppendByte(eph.EphemerisSource);
-                osf.AppendByte(eph.FDMA);
-                osf.PrepareForTransmission(5, 1);
-                osf.Write(fs);
-                // The stream is only closed when the write succeeds; an exception leaves it open.
-                fs.Close();
+                using (FileStream fs = new FileStream(filename, FileMode.Create))
+                {
+                    STIMOutputFramer osf = new STIMOutputFramer();
+                    osf.AppendByte((byte)SV_PRN);
+                    osf.AppendByte(2);
+                    // The fields are written in a different order from the order they were read (A0
+                    // follows the period correction). The file layout depends on this order.
+                    osf.AppendDouble(Eccentricity);
+                    osf.AppendDouble(ArgOfPerigee);
+                    osf.AppendDouble(OrbitPeriod);
+                    osf.AppendDouble(OrbitalPeriodCorrection);
+                    osf.AppendDouble(A0);
+                    osf.AppendDouble(LongFirstAscendingNode);
+                    osf.AppendDouble(TimeAscendingNode);
+                    osf.AppendDouble(Inclination);
+                    osf.AppendWord(DayNumber);
+                    osf.AppendByte((byte)SV_PRN);
+                    osf.AppendByte(Health);
+                    osf.AppendByte(eph.EphemerisSource);
+                    osf.AppendByte(eph.FDMA);
+                    osf.PrepareForTransmission(5, 1);
+                    osf.Write(fs);
+                }
             }
         }
     }

@@ -22,12 +22,16 @@ namespace Brimeto.LORVAREL.GNSS
    }
 
         /// <summary>
-        /// Runs on a timer thread and may race with Completed or Stop from other threads.
+        /// Runs on a timer thread; like Stop, it does nothing once Completed or Stop has ended the
+        /// run.
         /// </summary>
         private void Timer_Tick(Object state)
         {
-            Cleanup();
-            FireFinished(GNSSRecorderFinishedEventArgs.ResultCode.Timeout);
+            if (m_IsRunning)
+            {
+                Cleanup();
+                FireFinished(GNSSRecorderFinishedEventArgs.ResultCode.Timeout);
+            }
         }
 
         private void StartTimer()
@@ -86,8 +90,8 @@ namespace Brimeto.LORVAREL.GNSS
             if (m_IsRunning)
             {
                 m_IsRunning = false;
-                // Due time Infinite stops the timer; the period passed here has no effect then.
-                m_Timer.Change(global::System.Threading.Timeout.Infinite, this.Timeout);
+                // Due time Infinite stops the timer.
+                m_Timer.Change(global::System.Threading.Timeout.Infinite, global::System.Threading.Timeout.Infinite);
             }
         }
 

@@ -45,27 +45,27 @@ namespace Brimeto.LORVAREL.GNSS
         public override void Save(string path)
         {
             string filename = String.Format("{1}AlmG{0:d2}", this.SV_PRN, path);
-            FileStream fs = new FileStream(filename, FileMode.Create);
-
-            STIMOutputFramer osf = new STIMOutputFramer();
-            osf.AppendByte((byte)SV_PRN);
-            osf.AppendByte(0);
-            osf.AppendDouble(SqrtA);
-            osf.AppendDouble(Eccentricity);
-            osf.AppendDouble(ArgOfPerigee);
-            osf.AppendDouble(MeanAnomaly);
-            osf.AppendDouble(LongAscendingNode);
-            osf.AppendDouble(RateOfRightAscension);
-            osf.AppendDouble(Inclination);
-            osf.AppendDouble(AF0);
-            osf.AppendDouble(AF1);
-            osf.AppendUint(TimeOfApplicability);
-            osf.AppendWord(WeekNumber);
-            osf.AppendByte((byte)SV_PRN);
-            osf.AppendByte(Health);
-            osf.PrepareForTransmission(5, 0);
-            osf.Write(fs);
-            fs.Close();
+            using (FileStream fs = new FileStream(filename, FileMode.Create))
+            {
+                STIMOutputFramer osf = new STIMOutputFramer();
+                osf.AppendByte((byte)SV_PRN);
+                osf.AppendByte(0);
+                osf.AppendDouble(SqrtA);
+                osf.AppendDouble(Eccentricity);
+                osf.AppendDouble(ArgOfPerigee);
+                osf.AppendDouble(MeanAnomaly);
+                osf.AppendDouble(LongAscendingNode);
+                osf.AppendDouble(RateOfRightAscension);
+                osf.AppendDouble(Inclination);
+                osf.AppendDouble(AF0);
+                osf.AppendDouble(AF1);
+                osf.AppendUint(TimeOfApplicability);
+                osf.AppendWord(WeekNumber);
+                osf.AppendByte((byte)SV_PRN);
+                osf.AppendByte(Health);
+                osf.PrepareForTransmission(5, 0);
+                osf.Write(fs);
+            }
         }
     }
 }

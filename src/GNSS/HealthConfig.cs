@@ -26,16 +26,17 @@ namespace Brimeto.LORVAREL.GNSS
         public void Save(String path)
         {
             // The path is a prefix; "Alh" is appended with no separator.
-            FileStream f = new FileStream(string.Format("{0}Alh", path), FileMode.Create);
-            STIMOutputFramer framer = new STIMOutputFramer();
-            // The output puts time of health after the per-satellite bytes, unlike the input
-            // order.
-            framer.AppendByte(WeekNumberOfHealth);
-            framer.AppendBlock(PerSVHealth);
-            framer.AppendByte(RawTimeOfHealth);
-            framer.PrepareForTransmission(0x0A, 0x00);
-            framer.Write(f);
-            f.Close();
+            using (FileStream f = new FileStream(string.Format("{0}Alh", path), FileMode.Create))
+            {
+                STIMOutputFramer framer = new STIMOutputFramer();
+                // The output puts time of health after the per-satellite bytes, unlike the input
+                // order.
+                framer.AppendByte(WeekNumberOfHealth);
+                framer.AppendBlock(PerSVHealth);
+                framer.AppendByte(RawTimeOfHealth);
+                framer.PrepareForTransmission(0x0A, 0x00);
+                framer.Write(f);
+            }
         }
     }
 }

@@ -49,40 +49,44 @@ namespace Brimeto.LORVAREL.GNSS
 
         public void Save(String path)
         {
-            FileStream f = new FileStream(string.Format("{0}Ion", path), FileMode.Create);
-            STIMOutputFramer framer = new STIMOutputFramer();
-            for (Int32 i = 0; i < 4; ++i)
+            STIMOutputFramer framer;
+            using (FileStream f = new FileStream(string.Format("{0}Ion", path), FileMode.Create))
             {
-                // Ionosphere terms are narrowed to Single, losing precision beyond about 7 digits.
-                framer.AppendFloat((Single)Alpha[i]);
+                framer = new STIMOutputFramer();
+                for (Int32 i = 0; i < 4; ++i)
+                {
+                    // Ionosphere terms are narrowed to Single, losing precision beyond about 7
+                    // digits.
+                    framer.AppendFloat((Single)Alpha[i]);
+                }
+                for (Int32 i = 0; i < 4; ++i)
+                {
+                    framer.AppendFloat((Single)Beta[i]);
+                }
+                framer.AppendByte(0x01);
+                framer.PrepareForTransmission(0x08, 0x00);
+                framer.Write(f);
             }
-            for (Int32 i = 0; i < 4; ++i)
-            {
-                framer.AppendFloat((Single)Beta[i]);
-            }
-            framer.AppendByte(0x01);
-            framer.PrepareForTransmission(0x08, 0x00);
-            framer.Write(f);
-            f.Close();
 
-            f = new FileStream(string.Format("{0}UTC", path), FileMode.Create);
-            framer = new STIMOutputFramer();
-            framer.AppendDouble(A_0);
-            framer.AppendFloat((Single)A_1);
-            framer.AppendFloat((Single)T_0T);
-            // Casts to Int16 drop any fraction of the leap-second values.
-            framer.AppendShort((Int16)DeltaTLS);
-            // The transmission week is extended from 8 bits and is 0 unless GPS.CurrentWeekNumber
-            // was set.
-            framer.AppendShort(GPS.ExtendGPSWeekNumberFrom8To16(WN_T));
-            // WN_LSF stays 8-bit; only WN_T is extended.
-            framer.AppendShort(WN_LSF);
-            framer.AppendShort(DN);
-            framer.AppendShort((Int16)DeltaTLSF);
-            framer.AppendByte(0x01);
-            framer.PrepareForTransmission(0x07, 0x00);
-            framer.Write(f);
-            f.Close();
+            using (FileStream f = new FileStream(string.Format("{0}UTC", path), FileMode.Create))
+            {
+                framer = new STIMOutputFramer();
+                framer.AppendDouble(A_0);
+                framer.AppendFloat((Single)A_1);
+                framer.AppendFloat((Single)T_0T);
+                // Casts to Int16 drop any fraction of the leap-second values.
+                framer.AppendShort((Int16)DeltaTLS);
+                // The transmission week is extended from 8 bits and is 0 unless
+                // GPS.CurrentWeekNumber was set.
+                framer.AppendShort(GPS.ExtendGPSWeekNumberFrom8To16(WN_T));
+                // WN_LSF stays 8-bit; only WN_T is extended.
+                framer.AppendShort(WN_LSF);
+                framer.AppendShort(DN);
+                framer.AppendShort((Int16)DeltaTLSF);
+                framer.AppendByte(0x01);
+                framer.PrepareForTransmission(0x07, 0x00);
+                framer.Write(f);
+            }
         }
     }
 }

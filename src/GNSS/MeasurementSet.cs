@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -178,7 +179,7 @@ namespace Brimeto.LORVAREL.GNSS
                     }
                 }
 
-                sb.Append(string.Format("{0},{1},", l1SNR, l2SNR));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},{1},", l1SNR, l2SNR));
             }
 
             // This extra comma leaves one empty column between the GPS and GLONASS groups.
@@ -206,7 +207,7 @@ namespace Brimeto.LORVAREL.GNSS
                     }
                 }
 
-                sb.Append(string.Format("{0},{1},", l1SNR, l2SNR));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},{1},", l1SNR, l2SNR));
             }
             return sb.ToString();
         }

@@ -69,12 +69,17 @@ namespace Brimeto.LORVAREL.GNSS
     #region IEquatable<SNRItem> Members
 
     /// <summary>
-    /// Equality follows CompareTo, ignoring SNR and Elevation; GetHashCode is not overridden to
-    /// match, so hashed collections may not group equal items.
+    /// Equality follows CompareTo, ignoring SNR and Elevation; GetHashCode takes the same four
+    /// fields, so hashed collections group equal items.
     /// </summary>
     public bool Equals(SNRItem other)
     {
       return this.CompareTo(other) == 0;
+    }
+
+    public override int GetHashCode()
+    {
+      return ((int)System << 24) | (PRN << 16) | ((int)Frequency << 8) | (int)Signal;
     }
 
     #endregion

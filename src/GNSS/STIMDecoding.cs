@@ -846,7 +846,7 @@ namespace Brimeto.LORVAREL.GNSS
                                                                                BootloaderVersionMinor,
                                                                                FirmwareVersionMajor,
                                                                                FirmwareVersionMinor,
-                                                                               SerialNumber);
+                                                                               BitConverter.ToString(SerialNumber));
         }
     }
 
@@ -886,7 +886,7 @@ namespace Brimeto.LORVAREL.GNSS
 
         public string ToString()
         {
-            return string.Format("Health: {0} {1} {2} {3} {4}", FirmwareStatus,
+            return string.Format("Health: {0} {1} {2} {3} {4} {5}", FirmwareStatus,
                                                                 CalibrationStatus,
                                                                 TemperatureOk,
                                                                 Pointer,
@@ -921,7 +921,7 @@ namespace Brimeto.LORVAREL.GNSS
 
         public string ToString()
         {
-            return string.Format("DEBUG: {0}", String);
+            return string.Format("DEBUG: {0}", Encoding.ASCII.GetString(String, 0, StringLength));
         }
     }
 
@@ -955,13 +955,13 @@ namespace Brimeto.LORVAREL.GNSS
 
         public string ToString()
         {
-            return string.Format("ERROR: {0} {1} {2} {3} {4} {5}",
+            return string.Format("ERROR: {0} {1} {2} {3} {4} {5} {6}",
                                  Timestamp,
                                  ErrorType,
                                  TaskId,
                                  ErrorCode,
                                  DataLength,
-                                 Data,
+                                 BitConverter.ToString(Data),
                                  IsAscii);
         }
     }

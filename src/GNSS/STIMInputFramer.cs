@@ -41,7 +41,7 @@ namespace Brimeto.LORVAREL.GNSS
         }
         /// <summary>
         /// Each completed read starts the next one, so reading continues until Stop clears
-        /// m_Running.
+        /// m_Running or the stream ends.
         /// </summary>
         private void ReadCallback(IAsyncResult ar)
         {
@@ -51,7 +51,12 @@ namespace Brimeto.LORVAREL.GNSS
                 try
                 {
                     // An IOException leaves ReadSize at zero, so nothing is decoded for this read.
+                    // Zero bytes from EndRead itself mean the stream has ended, and reading stops.
                     ReadSize = m_Stream.EndRead(ar);
+                    if (ReadSize == 0)
+                    {
+                        m_Running = false;
+                    }
                 }
                 catch (IOException)
                 {

@@ -77,8 +77,7 @@ namespace Brimeto.LORVAREL.GNSS
         {
             if (m_Timer != null)
             {
-                // Parks the timer without disposing it, so Start can reuse the field and replace
-                // it.
+                // Parks the timer without disposing it; Start disposes it when it replaces it.
                 m_Timer.Change(Timeout.Infinite, 1000);
             }
             // Unsubscribing here means a later Start does not add a second handler, provided Stop
@@ -101,7 +100,7 @@ namespace Brimeto.LORVAREL.GNSS
 
             if (m_Timer != null)
             {
-                m_Timer.Change(Timeout.Infinite, 1000);
+                m_Timer.Dispose();
             }
             // The first tick comes one second after Start, so the first request goes out one
             // second later.

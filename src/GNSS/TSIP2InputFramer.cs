@@ -47,8 +47,12 @@ namespace Brimeto.LORVAREL.GNSS
           try
           {
             // An IOException counts as zero bytes, and reading continues while the framer is
-            // running.
+            // running. Zero bytes from EndRead itself mean the stream has ended, and reading stops.
             bytes = m_Stream.EndRead(ar);
+            if (bytes == 0)
+            {
+              m_Running = false;
+            }
           }
           catch (IOException)
           {
