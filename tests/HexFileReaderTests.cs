@@ -46,6 +46,9 @@ namespace MiniMe.Tests
                 s2 = (s2 + s1) % 255;
             }
             Assert.Equal(s2 << 8 | s1, hfr.Fletcher16());
+
+            HexFileReader high = Read(0x10, Record(0x7000, 0, 1, 2, 3), EndOfFile);
+            Assert.Equal("", high.Version + high.BuildID + high.BuildTime);
         }
 
         [Fact]

@@ -43,6 +43,7 @@ namespace MiniMeFirmwareTool
       result.Serial_Number      = (string)Key.GetValue("Serial Number");
       result.Manufacturer       = (string)Key.GetValue("Manufacturer");
       result.Product            = (string)Key.GetValue("Product");
+      Key.Close();
       return true;
     }
 

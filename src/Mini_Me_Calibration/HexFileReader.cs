@@ -34,8 +34,8 @@ namespace Mini_Me_Calibration
             {
                 StringBuilder sb = new StringBuilder(10);
                 // Version needs both bytes at 0x6FD0 and 0x6FD1; example: bytes 2 and 5 give
-                // "2.005". An image too short gives "".
-                if (Data.Length > (0x6FD1 - Start_Address))
+                // "2.005". An image too short, or starting above 0x6FD0, gives "".
+                if (Start_Address <= 0x6FD0 && Data.Length > (0x6FD1 - Start_Address))
                 {
                     sb.AppendFormat("{0}.{1:d3}", Data[0x6FD0 - Start_Address], Data[0x6FD1 - Start_Address]);
                 }
@@ -49,8 +49,8 @@ namespace Mini_Me_Calibration
             {
                 StringBuilder sb = new StringBuilder(14);
                 // Reads up to 14 characters from 0x6FD2, stopping at a zero byte or the end of
-                // Data.
-                for (UInt32 i = 0; i < 14 && Data.Length > (0x6FD2 - Start_Address + i); ++i)
+                // Data; an image starting above 0x6FD2 gives "".
+                for (UInt32 i = 0; i < 14 && Start_Address <= 0x6FD2 && Data.Length > (0x6FD2 - Start_Address + i); ++i)
                 {
                     Char c = (Char)Data[0x6FD2 - Start_Address + i];
                     if (c == 0x00)
@@ -69,8 +69,8 @@ namespace Mini_Me_Calibration
             {
                 StringBuilder sb = new StringBuilder(14);
                 // Reads up to 32 characters from 0x6FE0; the builder capacity of 14 only sets the
-                // starting size.
-                for (UInt32 i = 0; i < 32 && Data.Length > (0x6FE0 - Start_Address + i); ++i)
+                // starting size. An image starting above 0x6FE0 gives "".
+                for (UInt32 i = 0; i < 32 && Start_Address <= 0x6FE0 && Data.Length > (0x6FE0 - Start_Address + i); ++i)
                 {
                     Char c = (Char)Data[0x6FE0 - Start_Address + i];
                     if (c == 0x00)
