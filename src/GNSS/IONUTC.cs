@@ -49,10 +49,9 @@ namespace Brimeto.LORVAREL.GNSS
 
         public void Save(String path)
         {
-            STIMOutputFramer framer;
             using (FileStream f = new FileStream(string.Format("{0}Ion", path), FileMode.Create))
             {
-                framer = new STIMOutputFramer();
+                STIMOutputFramer framer = new STIMOutputFramer();
                 for (Int32 i = 0; i < 4; ++i)
                 {
                     // Ionosphere terms are narrowed to Single, losing precision beyond about 7
@@ -70,7 +69,7 @@ namespace Brimeto.LORVAREL.GNSS
 
             using (FileStream f = new FileStream(string.Format("{0}UTC", path), FileMode.Create))
             {
-                framer = new STIMOutputFramer();
+                STIMOutputFramer framer = new STIMOutputFramer();
                 framer.AppendDouble(A_0);
                 framer.AppendFloat((Single)A_1);
                 framer.AppendFloat((Single)T_0T);
