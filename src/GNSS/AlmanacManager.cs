@@ -60,7 +60,7 @@ namespace Brimeto.LORVAREL.GNSS
             {
                 switch (svData.SubType)
                 {
-                    case 7:
+                    case DCOL.RETSVDATA_GPSALMANACEX:
                         // Each record replaces any earlier one with the same PRN and exact type,
                         // so the list holds at most one entry per PRN per system.
                         int index = m_Almanacs.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GPSAlmanac));
@@ -70,7 +70,7 @@ namespace Brimeto.LORVAREL.GNSS
                         m_Almanacs.Add(gpsAlm);
                         break;
 
-                    case 8:
+                    case DCOL.RETSVDATA_GLONASSALMANAC:
                         index = m_Almanacs.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GLONASSAlmanac));
                         if (index >= 0)
                             m_Almanacs.RemoveAt(index);
@@ -78,7 +78,7 @@ namespace Brimeto.LORVAREL.GNSS
                         m_Almanacs.Add(gloAlm);
                         break;
 
-                    case 12:
+                    case DCOL.RETSVDATA_GALILEOALMANAC:
                         index = m_Almanacs.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GalileoAlmanac));
                         if (index >= 0)
                             m_Almanacs.RemoveAt(index);
@@ -88,15 +88,15 @@ namespace Brimeto.LORVAREL.GNSS
 
                     // Health and ION/UTC are one record each; a new reply replaces the previous
                     // one.
-                    case 10:
+                    case DCOL.RETSVDATA_GPSALMANACHEALTH:
                         m_HealthConfig = new HealthConfig(svData.Data);
                         break;
 
-                    case 3:
+                    case DCOL.RETSVDATA_IONUTC:
                         m_IONUTC = new IONUTC(svData.Data);
                         break;
 
-                    case 1:
+                    case DCOL.RETSVDATA_GPSEPHEMERIS:
                         index = m_Ephemerides.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GPSEphemeris));
                         if (index >= 0)
                             m_Ephemerides.RemoveAt(index);
@@ -104,7 +104,7 @@ namespace Brimeto.LORVAREL.GNSS
                         m_Ephemerides.Add(gps);
                         break;
 
-                    case 9:
+                    case DCOL.RETSVDATA_GLONASSEPHEMERIS:
                         index = m_Ephemerides.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GlonassEphemeris));
                         if (index >= 0)
                             m_Ephemerides.RemoveAt(index);
@@ -112,7 +112,7 @@ namespace Brimeto.LORVAREL.GNSS
                         m_Ephemerides.Add(glo);
                         break;
 
-                    case 11:
+                    case DCOL.RETSVDATA_GALILEOEPHEMERIS:
                         index = m_Ephemerides.FindIndex(p => p.SV_PRN == svData.PRN && p.GetType() == typeof(GalileoEphemeris));
                         if (index >= 0)
                             m_Ephemerides.RemoveAt(index);
@@ -222,18 +222,18 @@ namespace Brimeto.LORVAREL.GNSS
 
             // The PRN ranges requested are 1-32 for GPS and 52-75 for GLONASS, for both almanac
             // and ephemeris.
-            for (byte prn = 1; prn <= 32; prn++)
-                m_DCOLHandler.GETSVDATA(7, prn, 0);  //GPS
+            for (byte prn = GPS.MinimumSVNum; prn <= GPS.MaximumSVNum; prn++)
+                m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_GPSALMANACEX, prn, 0);  //GPS
             for (byte prn = 52; prn <= 75; prn++)
-                m_DCOLHandler.GETSVDATA(8, prn, 0);  //GLONASS
+                m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_GLONASSALMANAC, prn, 0);  //GLONASS
 
-            for (byte prn = 1; prn <= 32; prn++)
-                m_DCOLHandler.GETSVDATA(1, prn, 0);  //GPS
+            for (byte prn = GPS.MinimumSVNum; prn <= GPS.MaximumSVNum; prn++)
+                m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_GPSEPHEMERIS, prn, 0);  //GPS
             for (byte prn = 52; prn <= 75; prn++)
-                m_DCOLHandler.GETSVDATA(9, prn, 0); //GLONASS
+                m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_GLONASSEPHEMERIS, prn, 0); //GLONASS
 
-            m_DCOLHandler.GETSVDATA(10, 1, 0);        //Health
-            m_DCOLHandler.GETSVDATA(3, 1, 0);        //IONUTC
+            m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_GPSALMANACHEALTH, 1, 0);        //Health
+            m_DCOLHandler.GETSVDATA(DCOL.GETSVDATA_IONUTC, 1, 0);        //IONUTC
 
             // A short first pause gives the replies time to begin arriving before completeness is
             // polled every 100 ms.

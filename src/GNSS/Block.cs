@@ -51,19 +51,19 @@ namespace Brimeto.LORVAREL.GNSS
             CycleSlipCount = data.GetByte();
             Flags = data.GetByte();
             // Flag 0x08 zeroes the SNR, so SNR-minimum filters drop these blocks.
-            if (GNSS.FlagTest(Flags, 0x08))
+            if (GNSS.FlagTest(Flags, TSIP2.BlockCycleSlip))
             {
                 SNR = 0.0f;
             }
             FlagsEx = 0x00;
-            if (GNSS.FlagTest(Flags, 0x80))
+            if (GNSS.FlagTest(Flags, TSIP2.AnotherFlagsFollows))
             {
                 FlagsEx = data.GetByte();
             }
             FlagsEx2 = 0x00;
             // FlagsEx2 is present only when FlagsEx itself was present and has its own 0x80 bit
             // set.
-            if (GNSS.FlagTest(FlagsEx, 0x80))
+            if (GNSS.FlagTest(FlagsEx, TSIP2.AnotherFlagsFollows))
             {
                 FlagsEx2 = data.GetByte();
             }
@@ -103,11 +103,11 @@ namespace Brimeto.LORVAREL.GNSS
             CycleSlipCount = data.GetByte(); // Byte = Cycle Slip Count
             Flags = data.GetByte();
             FlagsEx = 0x00;
-            if (GNSS.FlagTest(Flags, 0x80)) // If Bit 7 [0x0080] is clear, skip the following byte.
+            if (GNSS.FlagTest(Flags, DCOL.AnotherFlagsFollows)) // If Bit 7 [0x0080] is clear, skip the following byte.
             {
                 FlagsEx = data.GetByte(); // Unsigned Byte = Secondary Flag Markers.
             }
-            if (GNSS.FlagTest(Flags, 0x04))
+            if (GNSS.FlagTest(Flags, DCOL.MeasurementFlagsDopplerPresent))
             {
                 // For example, a raw value of 768 gives 3.0.
                 Doppler = (float)data.GetInteger3() / 256f; // Integer3 = msec/sec = Doppler
@@ -115,7 +115,7 @@ namespace Brimeto.LORVAREL.GNSS
             // Extends the 16-bit differential to 24 bits. The extra byte becomes bits 16–23, and
             // the top byte is 0xFF when its top bit (the sign) is set. A raw value of 0x010000
             // gives 65536/256 = 256.0.
-            if (GNSS.FlagTest(FlagsEx, 0x01))
+            if (GNSS.FlagTest(FlagsEx, DCOL.MeasurementFlags2RangeDiffOverflowPresent))
             {
                 byte[] tmp = new byte[4];
                 byte[] blockNumBytes = BitConverter.GetBytes(IntForDiff);
@@ -129,7 +129,7 @@ namespace Brimeto.LORVAREL.GNSS
                 Pseudorange = BitConverter.ToInt32(tmp, 0);
                 Pseudorange = Pseudorange / 256.0;
             }
-            if (GNSS.FlagTest(FlagsEx, 0x02))
+            if (GNSS.FlagTest(FlagsEx, DCOL.MeasurementFlags2PseudorangeOverflow))
             {
                 // Applied after any extension above, so the offset is added to the final
                 // differential value.

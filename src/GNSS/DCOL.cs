@@ -72,7 +72,7 @@ namespace Brimeto.LORVAREL.GNSS
         /// <summary>
         /// Contents of the Measurement Flag field 2: Range Diff Overflow Present.
         /// </summary>
-        public const Byte MeasurementFlags2RangeDiffOverflowPreset = 0x01;
+        public const Byte MeasurementFlags2RangeDiffOverflowPresent = 0x01;
         /// <summary>
         /// Contents of the Measurement Flag field 2: Pseudorange Overflow Indication.
         /// </summary>

@@ -37,12 +37,12 @@ namespace Brimeto.LORVAREL.GNSS
         {
             //Check minimum size
             int size = m_RxCounter - start;
-            if (size < 6)
+            if (size < DCOL.HeaderAndFooterLength)
                 return false;
 
             // Six bytes of framing surround the data, and byte 3 must equal the data length. For
             // example, 16 buffered bytes mean a length of 10.
-            int dataLen = size - 6;
+            int dataLen = size - DCOL.HeaderAndFooterLength;
             if (m_RxBuffer[start + 3] != dataLen)
                 return false;
 

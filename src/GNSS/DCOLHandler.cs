@@ -78,7 +78,7 @@ namespace Brimeto.LORVAREL.GNSS
             byte type = frame.Data[0];
             switch (type)
             {
-                case 6:  //Realtime GNSS data
+                case DCOL.RAWDATA_RealtimeGNSSSurveyData:  //Realtime GNSS data
                     isSupported = true;
                     break;
                 default:
@@ -94,14 +94,14 @@ namespace Brimeto.LORVAREL.GNSS
 
             switch (subType)
             {
-                case 1:
-                case 3:
-                case 7:
-                case 8:
-                case 9:
-                case 10:
-                case 11:
-                case 12:
+                case DCOL.RETSVDATA_GPSEPHEMERIS:
+                case DCOL.RETSVDATA_IONUTC:
+                case DCOL.RETSVDATA_GPSALMANACEX:
+                case DCOL.RETSVDATA_GLONASSALMANAC:
+                case DCOL.RETSVDATA_GLONASSEPHEMERIS:
+                case DCOL.RETSVDATA_GPSALMANACHEALTH:
+                case DCOL.RETSVDATA_GALILEOEPHEMERIS:
+                case DCOL.RETSVDATA_GALILEOALMANAC:
                     isSupported = true;
                     break;
             }
@@ -171,7 +171,7 @@ namespace Brimeto.LORVAREL.GNSS
                 {
                     switch (recordType)
                     {
-                        case 6:  //Realtime GNSS data
+                        case DCOL.RAWDATA_RealtimeGNSSSurveyData:  //Realtime GNSS data
                             HandleRealtimeGNSSSurveyData(RAWDATAFrameCache, index, zeroIndexBlock, byteSize);
                             break;
                     }
@@ -214,7 +214,7 @@ namespace Brimeto.LORVAREL.GNSS
         {
             switch (frame.Type)
             {
-                case 0x57:  //RAWDATA
+                case DCOL.RAWDATA:
                     if (Supported_RAWDATA_RECORDTYPE(frame))
                     {
                         // A frame that compares equal to one already cached replaces it, so a
@@ -233,7 +233,7 @@ namespace Brimeto.LORVAREL.GNSS
                         HandleRAWDATA();
                     }
                     break;
-                case 0x55:  //RETSVDATA
+                case DCOL.RETSVDATA:
                     if (Supported_RETSVDATA_SUBTYPE(frame))
                     {
                         HandleRETSVDATA(frame);
@@ -254,7 +254,7 @@ namespace Brimeto.LORVAREL.GNSS
             dof.AppendByte(subType);
             dof.AppendByte(prn);
             dof.AppendByte(flags);
-            dof.PrepareForTransmission(0, 0x54);
+            dof.PrepareForTransmission(0, DCOL.GETSVDATA);
             dof.Write(m_Stream);
         }
 
@@ -264,7 +264,7 @@ namespace Brimeto.LORVAREL.GNSS
             dof.AppendByte(typeRawData);
             dof.AppendByte(flags);
             dof.AppendByte(multiSysFlags);
-            dof.PrepareForTransmission(0, 0x56);
+            dof.PrepareForTransmission(0, DCOL.GETRAW);
             dof.Write(m_Stream);
         }
     }

@@ -15,8 +15,8 @@ namespace Brimeto.LORVAREL.GNSS
           : base()
         {
             Data = new Byte[4096];
-            Header = new Byte[4];
-            Footer = new Byte[2];
+            Header = new Byte[DCOL.HeaderLength];
+            Footer = new Byte[DCOL.FooterLength];
         }
 
         public virtual Boolean PrepareForTransmission(Byte Status, Byte Type)
@@ -27,7 +27,7 @@ namespace Brimeto.LORVAREL.GNSS
             }
             
             Int32 chkSum = 0;
-            Header[0] = 0x02;
+            Header[0] = DCOL.DCOL_STX;
             chkSum += Header[1] = Status;
             chkSum += Header[2] = Type;
             // The length byte counts data bytes only.
@@ -39,7 +39,7 @@ namespace Brimeto.LORVAREL.GNSS
             // The footer keeps the low 8 bits; example: a sum of 0x1234 gives 0x234 then 0x34.
             chkSum %= 4096;
             Footer[0] = (Byte)(chkSum % 256);
-            Footer[1] = 0x03;
+            Footer[1] = DCOL.DCOL_ETX;
             return true;
         }
 

@@ -27,7 +27,7 @@ namespace Brimeto.LORVAREL.GNSS
             Flags = data.GetByte();
             // The optional fields are read in bit order 0x80, 0x02, 0x10. Changing that order
             // misaligns the fields that follow.
-            if (GNSS.FlagTest(Flags, 0x80))
+            if (GNSS.FlagTest(Flags, TSIP2.AnotherFlagsFollows))
             {
                 FlagsEx = data.GetByte();
             }
@@ -53,12 +53,12 @@ namespace Brimeto.LORVAREL.GNSS
             NumberSVs = data.GetByte();
             Flags = data.GetByte();
             // The DCOL header has no extended-flags byte, so bit 0x80 is not tested here.
-            if (GNSS.FlagTest(Flags, 0x02)) // If Bit 1 [0x0002] clear, this field shall be zero.
+            if (GNSS.FlagTest(Flags, DCOL.EpochFlagsTimeOffsetPresent)) // If Bit 1 [0x0002] clear, this field shall be zero.
             {
                 // 3 Byte integer. Multiply by 3.125E-11 to get sec. 
                 GPSGLONASSTimeOffset = data.GetInteger3();
             }
-            if (GNSS.FlagTest(Flags, 0x10))
+            if (GNSS.FlagTest(Flags, DCOL.EpochFlagsRAIMInfoPresent))
             {
                 RAIMInfo = data.GetByte();
             }

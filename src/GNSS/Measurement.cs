@@ -38,7 +38,7 @@ namespace Brimeto.LORVAREL.GNSS
             Elevation = data.GetShort();
             Azimuth = data.GetShort();
             Flags = data.GetByte();
-            if (GNSS.FlagTest(Flags, 0x80))
+            if (GNSS.FlagTest(Flags, TSIP2.AnotherFlagsFollows))
             {
                 FlagsEx = data.GetByte();
                 // The three pseudo-IODE bytes are present only when Flags has both 0x80 and 0x01
@@ -85,7 +85,7 @@ namespace Brimeto.LORVAREL.GNSS
                 Azimuth -= 360;
             }
             Flags = data.GetByte();
-            if (GNSS.FlagTest(Flags, 0x40))
+            if (GNSS.FlagTest(Flags, DCOL.SVFlagsPseudoIODEPresent))
             {
                 data.GetBlock(PseudoIODE, 4);
             }

@@ -155,7 +155,7 @@ namespace Brimeto.LORVAREL.GNSS
             StringBuilder sb = new StringBuilder();
 
             // 1-32 GPS 1575, 1227
-            for (int i = 1; i <= 32; ++i)
+            for (int i = GPS.MinimumSVNum; i <= GPS.MaximumSVNum; ++i)
             {
                 float l1SNR = 0;
                 float l2SNR = 0;
@@ -186,7 +186,7 @@ namespace Brimeto.LORVAREL.GNSS
             sb.Append(",");
 
             // 1-24 Glonass 1602 1246
-            for (int i = 1; i <= 24; ++i)
+            for (int i = GLONASS.MinimumSVNum; i <= GLONASS.MaximumSVNum; ++i)
             {
                 float l1SNR = 0;
                 float l2SNR = 0;

@@ -23,11 +23,11 @@ namespace Brimeto.LORVAREL.GNSS
     /// </summary>
     public TSIP2FrameEventArgs(byte[] data)
     {
-      Size = data.Length - 4 - 2;
+      Size = data.Length - TSIP2.HeaderLength - TSIP2.FooterLength;
       m_Frame = new byte[Size];
       PacketID = data[0];
       SubPacketID = data[1];
-      Buffer.BlockCopy(data, 4, m_Frame, 0, Size);
+      Buffer.BlockCopy(data, TSIP2.HeaderLength, m_Frame, 0, Size);
     }
   }
 }

@@ -12,7 +12,7 @@ namespace Brimeto.LORVAREL.GNSS
     public TSIP2Framer() : base()
     {
       // 0x80 marks frame boundaries, which is why a packet ID of 0x80 is refused.
-      StuffByte = 0x80;
+      StuffByte = TSIP2.STX;
       Data = new byte[MaxDataSize];
       Header = new byte[5];
       Footer = new byte[4];
@@ -27,11 +27,11 @@ namespace Brimeto.LORVAREL.GNSS
 
     public Boolean PrepareForTransmission(byte packetId, byte subId)
     {
-      if (packetId == 0x80)
+      if (packetId == TSIP2.STX)
         return false;
 
       int sum = 0;
-      Header[0] = 0x80;
+      Header[0] = TSIP2.STX;
       sum += Header[1] = packetId;
       sum += Header[2] = FirstSixBits(subId);
       sum += Header[3] = FirstSixBits(Size);
@@ -46,8 +46,8 @@ namespace Brimeto.LORVAREL.GNSS
       sum %= MaxDataSize;
       Footer[0] = FirstSixBits(sum);
       Footer[1] = SecondSixBits(sum);
-      Footer[2] = 0x80;
-      Footer[3] = 0x01;
+      Footer[2] = TSIP2.STX;
+      Footer[3] = TSIP2.ETX;
 
       return true;
     }

@@ -42,11 +42,11 @@ namespace Brimeto.LORVAREL.GNSS
         {
             // A measurement arrives as a 0x6F/0x20 header followed by several 0x6F/0x21 body
             // frames. Every other packet is decoded and passed on individually.
-            if (frame.PacketID == 0x6F)
+            if (frame.PacketID == TSIP2.GNSSMeasurement)
             {
                 switch (frame.SubPacketID)
                 {
-                    case 0x20:
+                    case TSIP2.GNSSMeasurementHeader:
                         // A new header always throws away any set that was partly assembled.
                         m_MeasurementData = new TSIP2Data();
                         m_MeasurementData.AddMessage(frame);
@@ -54,7 +54,7 @@ namespace Brimeto.LORVAREL.GNSS
                         // 11 in the newer layout and 15 in the older one.
                         m_MeasurementHeaderMessageCount = Defines.IsPostReceiverTimeProtocolChanges ? frame.Data[11] : (int)frame.Data[15];
                         break;
-                    case 0x21:
+                    case TSIP2.GNSSMeasurementMessage:
                         // AddMessage counts the header too, so the set is complete at count + 1.
                         // With a count of 3, it is processed on the fourth message.
                         if (m_MeasurementData != null && m_MeasurementData.AddMessage(frame) == m_MeasurementHeaderMessageCount + 1)

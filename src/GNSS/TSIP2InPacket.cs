@@ -29,7 +29,7 @@ namespace Brimeto.LORVAREL.GNSS
       packet = null;
       switch (frame.PacketID)
       {
-        case 0x45:
+        case TSIP2.ReceiverFWInfoReport:
           if (frame.SubPacketID == 0xFF)
           {
             packet = new ReceiverFWInfoReport(frame);
@@ -37,10 +37,10 @@ namespace Brimeto.LORVAREL.GNSS
           else
             return false;
           break;
-        case 0x4B:
+        case TSIP2.MachineIdStatusReport:
           packet = new MachineIdStatusReport(frame);
           break;
-        case 0x95:
+        case TSIP2.AdvSVTrackingInfo:
           if (frame.SubPacketID == 0x00)
           {
             packet = new AdvSVTrackingHeaderReport(frame);
@@ -52,10 +52,10 @@ namespace Brimeto.LORVAREL.GNSS
           else
             return false;
           break;
-        case 0x9C:
+        case TSIP2.BarometerReport:
           packet = new BarometerReport(frame);
           break;
-        case 0x6E:
+        case TSIP2.SynchMeasurementParametersReport:
           if (frame.SubPacketID == 0x01)
           {
             packet = new SynchMeasurementParametersReport(frame);
@@ -63,7 +63,7 @@ namespace Brimeto.LORVAREL.GNSS
           else
             return false;
           break;
-        case 0x4C:
+        case TSIP2.OperatingParametersReport:
           if (frame.SubPacketID == 0xFF)
           {
             packet = new OperatingParametersReport(frame);
@@ -223,7 +223,7 @@ namespace Brimeto.LORVAREL.GNSS
         if (this.BandInfoList.Find(p => p.SVPRN == bi.SVPRN) == null)
         {
           this.BandInfoList.Add(bi);
-          if ((bi.TrackingFlag & 0x01) > 0)
+          if ((bi.TrackingFlag & BandTrackingFlag.Tracking) > 0)
             this.AcquiredCount++;
         }
       }

@@ -18,12 +18,12 @@ namespace Brimeto.LORVAREL.GNSS
 
         public override bool PrepareForTransmission(byte packetId, byte subId)
         {
-            if (packetId == 0x80)
+            if (packetId == TSIP2.STX)
             {
                 return false;
             }
             int chkSum = 0;
-            Header[0] = 0x80;
+            Header[0] = TSIP2.STX;
             chkSum += Header[1] = packetId;
             chkSum += Header[2] = subId;
             chkSum += Header[3] = SecondSixBits(Size);
@@ -38,8 +38,8 @@ namespace Brimeto.LORVAREL.GNSS
             // High part first: a checksum of 0x123 gives 0x08 then 0x46.
             Footer[0] = SecondSixBits(chkSum);
             Footer[1] = FirstSixBits(chkSum);
-            Footer[2] = 0x80;
-            Footer[3] = 0x01;
+            Footer[2] = TSIP2.STX;
+            Footer[3] = TSIP2.ETX;
             return true;
         }
     }
