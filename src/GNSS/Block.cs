@@ -44,7 +44,7 @@ namespace Brimeto.LORVAREL.GNSS
         {
             Type = (GNSS.Frequency)data.GetByte();
             TrackType = (GNSS.Signal)data.GetByte();
-            SNR = ((float)data.GetWord()) / 10.0f; // word: 10.0f = db   
+            SNR = data.GetWord() / 10.0f; // word: 10.0f = db   
             Pseudorange = data.GetDouble();   // double: = seconds
             CarrierPhase = data.GetDouble();
             Doppler = data.GetFloat();
@@ -75,7 +75,7 @@ namespace Brimeto.LORVAREL.GNSS
             data.GetByte(); // Header Byte - Should always be 64;
             Type = (GNSS.Frequency)data.GetByte();
             TrackType = (GNSS.Signal)data.GetByte();
-            SNR = ((float)data.GetWord()) / 10.0F; // UShort / 10.0 = db
+            SNR = data.GetWord() / 10.0F; // UShort / 10.0 = db
 
             short IntForDiff = 0;
             if (this.BlockNum != 0)
@@ -88,7 +88,7 @@ namespace Brimeto.LORVAREL.GNSS
             }
             else
             {
-                Pseudorange = (uint)data.GetUint(); // 4 Byte. UInteger / 128.0 = SV Time
+                Pseudorange = data.GetUint(); // 4 Byte. UInteger / 128.0 = SV Time
                 if (SVType == GNSS.System.SBAS) // /64 for SBAS, /128 for the rest
                 {
                     Pseudorange = Pseudorange / 64.0;
@@ -110,7 +110,7 @@ namespace Brimeto.LORVAREL.GNSS
             if (GNSS.FlagTest(Flags, DCOL.MeasurementFlagsDopplerPresent))
             {
                 // For example, a raw value of 768 gives 3.0.
-                Doppler = (float)data.GetInteger3() / 256f; // Integer3 = msec/sec = Doppler
+                Doppler = data.GetInteger3() / 256f; // Integer3 = msec/sec = Doppler
             }
             // Extends the 16-bit differential to 24 bits. The extra byte becomes bits 16–23, and
             // the top byte is 0xFF when its top bit (the sign) is set. A raw value of 0x010000

@@ -138,9 +138,9 @@ namespace Brimeto.LORVAREL.GNSS
             {
                 // In this array, [0] is the record type, [1] holds the block number in its high
                 // nibble and the block total in its low nibble, and [2] is the length.
-                byte msgLen = (byte)RAWDATAFrameCache[index].Data[2]; //First index of the Data array is actually byte 2 of the frame
-                byte recordType = (byte)RAWDATAFrameCache[index].Data[0];
-                int zeroIndexBlock = (int)(RAWDATAFrameCache[index].Data[1] & 0x0F);
+                byte msgLen = RAWDATAFrameCache[index].Data[2]; //First index of the Data array is actually byte 2 of the frame
+                byte recordType = RAWDATAFrameCache[index].Data[0];
+                int zeroIndexBlock = RAWDATAFrameCache[index].Data[1] & 0x0F;
                 // A block total of 0 never makes a record, so the frame is passed over.
                 bool gotBlocks = zeroIndexBlock > 0;
                 int byteSize = 0;
@@ -155,8 +155,8 @@ namespace Brimeto.LORVAREL.GNSS
                         break;
                     }
 
-                    byte nMsgLen = (byte)RAWDATAFrameCache[i].Data[2]; //First index of the Data array is actually byte 2 of the frame
-                    byte nRecordType = (byte)RAWDATAFrameCache[i].Data[0];
+                    byte nMsgLen = RAWDATAFrameCache[i].Data[2]; //First index of the Data array is actually byte 2 of the frame
+                    byte nRecordType = RAWDATAFrameCache[i].Data[0];
                     int nZeroIndexBlock = RAWDATAFrameCache[i].Data[1] >> 4;
 
                     if (nMsgLen != msgLen || nRecordType != recordType || nZeroIndexBlock != (i - index) + 1)

@@ -55,7 +55,7 @@ namespace Brimeto.LORVAREL.GNSS
             }
             return (int)this.Frequency - (int)that.Frequency;
           }
-          return (int)this.PRN - (int)that.PRN;
+          return this.PRN - that.PRN;
         }
         return (int)this.System - (int)that.System;
       }

@@ -1010,7 +1010,7 @@ namespace Brimeto.LORVAREL.GNSS
             if (e.Size == 15)
                 Error = GetByte();
             else
-                Error = (byte)255;
+                Error = 255;
         }
     }
 

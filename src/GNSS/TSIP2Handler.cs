@@ -52,7 +52,7 @@ namespace Brimeto.LORVAREL.GNSS
                         m_MeasurementData.AddMessage(frame);
                         // The byte holding the body count depends on the protocol version: index
                         // 11 in the newer layout and 15 in the older one.
-                        m_MeasurementHeaderMessageCount = Defines.IsPostReceiverTimeProtocolChanges ? frame.Data[11] : (int)frame.Data[15];
+                        m_MeasurementHeaderMessageCount = Defines.IsPostReceiverTimeProtocolChanges ? frame.Data[11] : frame.Data[15];
                         break;
                     case TSIP2.GNSSMeasurementMessage:
                         // AddMessage counts the header too, so the set is complete at count + 1.

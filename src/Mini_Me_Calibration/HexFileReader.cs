@@ -179,7 +179,7 @@ namespace Mini_Me_Calibration
                     }
                     CheckSum += type;
 
-                    Byte[] data = new Byte[(Int32)count];
+                    Byte[] data = new Byte[count];
                     for (Int32 i = 0; i < count; ++i)
                     {
                         if (!CharsToByte(str[9 + (i * 2)], str[10 + (i * 2)], out data[i]))
