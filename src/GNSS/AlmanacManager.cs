@@ -38,10 +38,10 @@ namespace Brimeto.LORVAREL.GNSS
                 // The old source is unsubscribed before the new one is attached, so switching
                 // sources never leaves two handlers feeding the lists.
                 if (m_DCOLHandler != null)
-                    m_DCOLHandler.RETSVDATA -= DCOLAssembler_RETSVDATA;
+                    m_DCOLHandler.RETSVDATA -= DCOLHandler_RETSVDATA;
                 m_DCOLHandler = value;
                 if (m_DCOLHandler != null)
-                    m_DCOLHandler.RETSVDATA += DCOLAssembler_RETSVDATA;
+                    m_DCOLHandler.RETSVDATA += DCOLHandler_RETSVDATA;
             }
         }
 
@@ -52,7 +52,7 @@ namespace Brimeto.LORVAREL.GNSS
             }
         }
 
-        private void DCOLAssembler_RETSVDATA(object sender, RETSVDATAEventArgs svData)
+        private void DCOLHandler_RETSVDATA(object sender, RETSVDATAEventArgs svData)
         {
             // Replies come in on the receiver's thread, while Reset and SaveAlmanacs lock the same
             // object.
@@ -217,8 +217,8 @@ namespace Brimeto.LORVAREL.GNSS
                 return false;
 
             // Every request is sent first, and the waiting period still counts from this moment.
-            DateTime finish = DateTime.Now;
-            DateTime endTime = finish + duration;
+            DateTime start = DateTime.Now;
+            DateTime endTime = start + duration;
 
             // The PRN ranges requested are 1-32 for GPS and 52-75 for GLONASS, for both almanac
             // and ephemeris.

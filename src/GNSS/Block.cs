@@ -117,16 +117,16 @@ namespace Brimeto.LORVAREL.GNSS
             // gives 65536/256 = 256.0.
             if (GNSS.FlagTest(FlagsEx, DCOL.MeasurementFlags2RangeDiffOverflowPresent))
             {
-                byte[] tmp = new byte[4];
-                byte[] blockNumBytes = BitConverter.GetBytes(IntForDiff);
+                byte[] extended = new byte[4];
+                byte[] differentialBytes = BitConverter.GetBytes(IntForDiff);
 
-                tmp[0] = blockNumBytes[0];
-                tmp[1] = blockNumBytes[1];
-                tmp[2] = data.GetByte();
+                extended[0] = differentialBytes[0];
+                extended[1] = differentialBytes[1];
+                extended[2] = data.GetByte();
 
-                tmp[3] = (byte)(((tmp[2] & 0x80) > 0) ? 0xFF : 0);
+                extended[3] = (byte)(((extended[2] & 0x80) > 0) ? 0xFF : 0);
 
-                Pseudorange = BitConverter.ToInt32(tmp, 0);
+                Pseudorange = BitConverter.ToInt32(extended, 0);
                 Pseudorange = Pseudorange / 256.0;
             }
             if (GNSS.FlagTest(FlagsEx, DCOL.MeasurementFlags2PseudorangeOverflow))

@@ -58,9 +58,9 @@ namespace Brimeto.LORVAREL.GNSS
             }
             for (int i = 0; i < NumberBlocks; ++i)
             {
-                Block Block = new Block(i, SVType);
-                Block.DecodeFromTSIP2(data);
-                Blocks.Add(Block);
+                Block block = new Block(i, SVType);
+                block.DecodeFromTSIP2(data);
+                Blocks.Add(block);
             }
             return true;
         }
@@ -69,11 +69,11 @@ namespace Brimeto.LORVAREL.GNSS
         {
             data.GetByte(); // Header Byte - Should be 64
             SVID = data.GetByte(); // SV ID or Slot Number
-            byte ConstellationanAntennaNumber = data.GetByte();
+            byte constellationAndAntennaNumber = data.GetByte();
             // The low 6 bits hold the constellation and the top 2 bits the antenna number; 0x82
             // gives system 2 on antenna 2.
-            SVType = (GNSS.System)(ConstellationanAntennaNumber & 0x3F);
-            AntennaNumber = (byte)(ConstellationanAntennaNumber >> 6);
+            SVType = (GNSS.System)(constellationAndAntennaNumber & 0x3F);
+            AntennaNumber = (byte)(constellationAndAntennaNumber >> 6);
             SVChannel = data.GetByte();
             byte numberBlocks = data.GetByte();
             Elevation = data.GetByte();

@@ -123,40 +123,40 @@ namespace Brimeto.LORVAREL.GNSS
                 int l = 0;
                 int r = 0;
 
-                BlockSorter ms = new BlockSorter();
+                BlockSorter bs = new BlockSorter();
 
                 while (l < m_Left.Count && r < m_Right.Count)
                 {
-                    if (ms.Compare(m_Left[l], m_Right[r]) == 0)
+                    if (bs.Compare(m_Left[l], m_Right[r]) == 0)
                     {
-                        BlockCompareData mcd = new BlockCompareData(m_Left[l], m_Right[r]);
-                        sb.Append(mcd.ToString());
+                        BlockCompareData bcd = new BlockCompareData(m_Left[l], m_Right[r]);
+                        sb.Append(bcd.ToString());
                         l++;
                         r++;
                     }
-                    else if (ms.Compare(m_Left[l], m_Right[r]) < 0)
+                    else if (bs.Compare(m_Left[l], m_Right[r]) < 0)
                     {
-                        BlockCompareData mcd = new BlockCompareData(m_Left[l], null);
-                        sb.Append(mcd.ToString());
+                        BlockCompareData bcd = new BlockCompareData(m_Left[l], null);
+                        sb.Append(bcd.ToString());
                         l++;
                     }
                     else
                     {
-                        BlockCompareData mcd = new BlockCompareData(null, m_Right[r]);
-                        sb.Append(mcd.ToString());
+                        BlockCompareData bcd = new BlockCompareData(null, m_Right[r]);
+                        sb.Append(bcd.ToString());
                         r++;
                     }
                 }
                 while (l < m_Left.Count)
                 {
-                    BlockCompareData mcd = new BlockCompareData(m_Left[l], null);
-                    sb.Append(mcd.ToString());
+                    BlockCompareData bcd = new BlockCompareData(m_Left[l], null);
+                    sb.Append(bcd.ToString());
                     l++;
                 }
                 while (r < m_Right.Count)
                 {
-                    BlockCompareData mcd = new BlockCompareData(null, m_Right[r]);
-                    sb.Append(mcd.ToString());
+                    BlockCompareData bcd = new BlockCompareData(null, m_Right[r]);
+                    sb.Append(bcd.ToString());
                     r++;
                 }
             }

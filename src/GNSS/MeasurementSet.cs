@@ -65,9 +65,9 @@ namespace Brimeto.LORVAREL.GNSS
                 byte NumMeas = data.GetByte();
                 for (int i = 0; i < NumMeas; ++i) // handle the measurments
                 {
-                    Measurement Measurement = new Measurement();
-                    Measurement.DecodeFromTSIP2(data);
-                    Measurements.Add(Measurement);
+                    Measurement measurement = new Measurement();
+                    measurement.DecodeFromTSIP2(data);
+                    Measurements.Add(measurement);
                 }
             }
             return true;
@@ -84,9 +84,9 @@ namespace Brimeto.LORVAREL.GNSS
             // counts.
             for (int i = 0; i < Header.NumberSVs; ++i) // handle the measurments
             {
-                Measurement Measurement = new Measurement();
-                Measurement.DecodeFromDCOL(data);
-                Measurements.Add(Measurement);
+                Measurement measurement = new Measurement();
+                measurement.DecodeFromDCOL(data);
+                Measurements.Add(measurement);
             }
             return true;
         }
@@ -98,9 +98,9 @@ namespace Brimeto.LORVAREL.GNSS
             th.Inc();
             sb.Append(Header.ToString());
             th.Inc();
-            foreach (Measurement Measurement in Measurements)
+            foreach (Measurement measurement in Measurements)
             {
-                sb.Append(Measurement.ToString());
+                sb.Append(measurement.ToString());
             }
             th.Dec();
             th.Dec();

@@ -36,8 +36,8 @@ namespace Brimeto.LORVAREL.GNSS
                         // count as a second epoch.
                         if (Find(p => p.GPSTime == report.ReceiverTime) == null)
                         {
-                            SNRCollate evt = new SNRCollate(report.ReceiverTime, data.SignalLevel);
-                            Add(evt);
+                            SNRCollate reading = new SNRCollate(report.ReceiverTime, data.SignalLevel);
+                            Add(reading);
                             // True only when a reading was added; callers use this to report
                             // progress.
                             return true;
@@ -61,9 +61,9 @@ namespace Brimeto.LORVAREL.GNSS
                     // Summed in Double so the average does not lose precision; an empty list gives
                     // 0 rather than NaN.
                     Double total = 0;
-                    foreach (SNRCollate event2 in this)
+                    foreach (SNRCollate reading in this)
                     {
-                        total += event2.SNR;
+                        total += reading.SNR;
                     }
                     return (Single)(total / Count);
                 }
@@ -74,9 +74,9 @@ namespace Brimeto.LORVAREL.GNSS
         {
             StringBuilder builder = new StringBuilder();
             builder.Append(string.Format("{0} {1} {2}, AverageSNR={3} Count={4}\r\n", m_System, m_SVID, m_Band, AverageSNR, Count));
-            foreach (SNRCollate event2 in this)
+            foreach (SNRCollate reading in this)
             {
-                builder.Append(string.Format("{0}\r\n", event2.ToString()));
+                builder.Append(string.Format("{0}\r\n", reading.ToString()));
             }
             builder.Append("\r\n");
             return builder.ToString();

@@ -118,28 +118,28 @@ namespace MiniMeFirmwareTool
           this.textBox1.Text += "\r\n\r\nInstalling...";
 
           List<STIMOutPacket> packets = new List<STIMOutPacket>();
-          byte[] len = new byte[2];
+          byte[] checksum = new byte[2];
           // The start packet carries the image checksum, low byte first, so the module can verify
           // the whole image after the last block.
           UInt16 fletch = hfr.Fletcher16();
-          len[0] = (byte)((fletch) & 0xFF);
-          len[1] = (byte)((fletch >> 8) & 0xFF);
-          packets.Add(new CommandFirmwarePut(FwItem.eStart, len));
+          checksum[0] = (byte)((fletch) & 0xFF);
+          checksum[1] = (byte)((fletch >> 8) & 0xFF);
+          packets.Add(new CommandFirmwarePut(FwItem.eStart, checksum));
 
           int i = 0;
           while (i < hfr.Data.Length)
           {
-            List<byte> ld = new List<byte>();
+            List<byte> block = new List<byte>();
             // Each data block begins with its 16-bit target address in host byte order, followed
             // by up to 64 image bytes, giving at most 66 bytes in total. For example, at
             // Start_Address 0x4000 the third block is addressed 0x4080.
-            ld.AddRange(BitConverter.GetBytes((UInt16)(hfr.Start_Address + i)));
-            while (i < hfr.Data.Length && ld.Count < 66)
+            block.AddRange(BitConverter.GetBytes((UInt16)(hfr.Start_Address + i)));
+            while (i < hfr.Data.Length && block.Count < 66)
             {
-              ld.Add(hfr.Data[i]);
+              block.Add(hfr.Data[i]);
               i += 1;
             }
-            packets.Add(new CommandFirmwarePut(FwItem.eData, ld.ToArray()));
+            packets.Add(new CommandFirmwarePut(FwItem.eData, block.ToArray()));
           }
 
           // Measurements are stopped first, and any packets still queued are read and discarded,
